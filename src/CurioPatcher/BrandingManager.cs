@@ -40,6 +40,15 @@ namespace CurioPatcher
 
             [DataMember(Name = "progressPos", IsRequired = false)]
             public int ProgressPos { get; set; } = 385;
+
+            // The serializer runs no constructor: start from the defaults, so that the keys a file leaves out keep them.
+            [OnDeserializing]
+            private void SetDefaults(StreamingContext context)
+            {
+                var defaults = new BrandConfig();
+                foreach (var property in typeof(BrandConfig).GetProperties())
+                    property.SetValue(this, property.GetValue(defaults));
+            }
         }
 
         private static BrandingManager ms_Instance;
