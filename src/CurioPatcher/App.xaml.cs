@@ -74,7 +74,7 @@ namespace CurioPatcher
                 try
                 {
                     // Wait for process to close
-                    var runningProcesses = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(SelfUpdateTarget)).Where(a => a.MainModule.FileName.Equals(SelfUpdateTarget, StringComparison.OrdinalIgnoreCase)).ToArray();
+                    var runningProcesses = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(SelfUpdateTarget)).Where(a => { try { return a.MainModule.FileName.Equals(SelfUpdateTarget, StringComparison.OrdinalIgnoreCase); } catch (Exception) { return false; } }).ToArray();
                     foreach (var pr in runningProcesses) pr.WaitForExit();
 
                     // Update executable

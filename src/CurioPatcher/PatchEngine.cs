@@ -39,7 +39,7 @@ public class PatchEngine
     public event EventHandler? DownloadChange;
     public event EventHandler? PatchComplete;
 
-    public bool PatchNeeded => _targetCache.CurrentVersion != _availableVersion;
+    public bool PatchNeeded => _targetCache is null || _targetCache.CurrentVersion != _availableVersion;
 
     public PatchEngine(Uri patchBaseUri, string patchStream, string patchFolder, bool force)
     {

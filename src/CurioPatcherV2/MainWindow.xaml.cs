@@ -117,7 +117,7 @@ namespace CurioPatcher
                 return;
 
             var curioProcesses = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(exeFilePath))
-                                    .Where(a => a.MainModule.FileName.Equals(exeFilePath, StringComparison.OrdinalIgnoreCase))
+                                    .Where(a => { try { return a.MainModule.FileName.Equals(exeFilePath, StringComparison.OrdinalIgnoreCase); } catch (Exception) { return false; } })
                                     .ToArray();
 
             if (curioProcesses.Length == 0)
@@ -200,7 +200,7 @@ namespace CurioPatcher
                             new Uri(App.PatchBaseUri, Program.PatchStream + "/" + GetType().Namespace + ".exe.dat"), Program.SelfUpdateSource);
                     }
 
-                    if (!File.Exists(Program.SelfUpdateSource))
+                    if (!File.Exists(Program.SelfUpdateSource) || new Guid(MD5.HashData(File.ReadAllBytes(Program.SelfUpdateSource))) != remotePatcherId)
                     {
                         Dispatcher.Invoke(delegate (MainWindow s) { lblStatus.Content = "Failed to get updated patcher"; }, this);
                         return;

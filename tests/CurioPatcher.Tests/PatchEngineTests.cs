@@ -96,11 +96,12 @@ public sealed class PatchEngineTests : IDisposable
     }
 
     [Fact]
-    public void MissingManifestIsReported()
+    public void MissingManifestFailsThePatch()
     {
-        var engine = new PatchEngine(_server.BaseUri, "live", _install, false);
-        engine.Initialize();
-        Assert.Equal("Failed to fetch manifest", engine.Status);
+        var engine = Patch();
+        Assert.True(engine.PatchNeeded);
+        Assert.False(engine.Succeeded);
+        Assert.Equal("Failed to load manifest", engine.Status);
     }
 
     public void Dispose()
