@@ -39,26 +39,26 @@ namespace CurioPatcher
 			string logoFile;
 
             Title = BrandingManager.Instance.Config.PatcherTitle;
-			Swollow(() => mainBorder.BorderBrush =  new SolidColorBrush((Color)ColorConverter.ConvertFromString(BrandingManager.Instance.Config.BorderColor)));
-			Swollow(() => mainBorder.BorderThickness =  new Thickness(BrandingManager.Instance.Config.BorderWidth));
-			Swollow(() => mainWin.Background =  new SolidColorBrush((Color)ColorConverter.ConvertFromString(BrandingManager.Instance.Config.BackgroundColor)));
-			Swollow(() => lblStatus.Foreground =  new SolidColorBrush((Color)ColorConverter.ConvertFromString(BrandingManager.Instance.Config.TextColor)));
-			Swollow(() => progress.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(BrandingManager.Instance.Config.ProgressColor)));
-			Swollow(() => progressDownload.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(BrandingManager.Instance.Config.ProgressColor)));
-			Swollow(() => mainWin.Width = BrandingManager.Instance.Config.WindowWidth);
-			Swollow(() => mainWin.Height = BrandingManager.Instance.Config.WindowHeight);
-			Swollow(() => lblStatus.Margin =  new Thickness(10,BrandingManager.Instance.Config.ProgressPos, 10, 0));
-			Swollow(() => progress.Margin = new Thickness(10, BrandingManager.Instance.Config.ProgressPos+25, 10, 0));
-			Swollow(() => progressDownload.Margin = new Thickness(10, BrandingManager.Instance.Config.ProgressPos+40, 10, 0));
+			Swallow(() => mainBorder.BorderBrush =  new SolidColorBrush((Color)ColorConverter.ConvertFromString(BrandingManager.Instance.Config.BorderColor)));
+			Swallow(() => mainBorder.BorderThickness =  new Thickness(BrandingManager.Instance.Config.BorderWidth));
+			Swallow(() => mainWin.Background =  new SolidColorBrush((Color)ColorConverter.ConvertFromString(BrandingManager.Instance.Config.BackgroundColor)));
+			Swallow(() => lblStatus.Foreground =  new SolidColorBrush((Color)ColorConverter.ConvertFromString(BrandingManager.Instance.Config.TextColor)));
+			Swallow(() => progress.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(BrandingManager.Instance.Config.ProgressColor)));
+			Swallow(() => progressDownload.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(BrandingManager.Instance.Config.ProgressColor)));
+			Swallow(() => mainWin.Width = BrandingManager.Instance.Config.WindowWidth);
+			Swallow(() => mainWin.Height = BrandingManager.Instance.Config.WindowHeight);
+			Swallow(() => lblStatus.Margin =  new Thickness(10,BrandingManager.Instance.Config.ProgressPos, 10, 0));
+			Swallow(() => progress.Margin = new Thickness(10, BrandingManager.Instance.Config.ProgressPos+25, 10, 0));
+			Swallow(() => progressDownload.Margin = new Thickness(10, BrandingManager.Instance.Config.ProgressPos+40, 10, 0));
 
 			if(BrandingManager.Instance.TryGetBrandedFile("brand.ico", out iconFile))
-				Swollow(()=> Icon = new System.Windows.Media.Imaging.BitmapImage(new Uri(iconFile)));
+				Swallow(()=> Icon = new System.Windows.Media.Imaging.BitmapImage(new Uri(iconFile)));
 
 			if(BrandingManager.Instance.TryGetBrandedFile("patcher.png", out logoFile))
-				Swollow(()=> logoImage.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(logoFile)));
+				Swallow(()=> logoImage.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(logoFile)));
 		}
 
-        private void Swollow(Action action)
+        private void Swallow(Action action)
         {
 			try{
 				action();
@@ -433,9 +433,9 @@ namespace CurioPatcher
             Close();
         }
 
-        IntPtr WndProcHook(IntPtr hwnd, int msg, IntPtr param, IntPtr lParam, ref bool handled)
+        IntPtr WndProcHook(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
-            if(msg != 0x101 || param != (IntPtr)27)
+            if(msg != 0x101 || wParam != (IntPtr)27)
                 return IntPtr.Zero;
 
             handled = true;
