@@ -132,7 +132,6 @@ namespace CurioPatcher
 
 		private bool ProcessArgs(string[] args)
 		{
-            bool result = true;
             for (int i = 0; i < args.Length; i++)
             {
                 string carg = args[i];
@@ -170,7 +169,7 @@ namespace CurioPatcher
                     PassThroughArgs.Add(carg);
                 }
             }
-            return result;
+            return true;
         }
 
     }

@@ -163,7 +163,7 @@ public class PatchEngine
                     int tickCount = 0;
                     var rollingTransferRate = new Queue<long>(10);
                     var lastDownloadedBytes = _downloadedBytes;
-                    while (!Task.WaitAll(_downloadTasks.Cast<Task>().ToArray(), waitTimeout))
+                    while (!Task.WaitAll(_downloadTasks.ToArray(), waitTimeout))
                     {
                         tickCount += waitTimeout;
 
